@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Discord;
+using Discord.Net.Rest;
 using Discord.WebSocket;
 using System.Text.RegularExpressions;
 
@@ -28,13 +29,17 @@ namespace KeyVerificationProgram
         {
             // GuildMembers is needed for _userGuild.Users to hold members for the buyer lookup.
             // MessageContent is needed for message Content to carry the key text.
+            // DISCORD_URL, when set, points the REST calls and the gateway at another server.
+            string discordUrl = Environment.GetEnvironmentVariable("DISCORD_URL");
             _client = new DiscordSocketClient(new DiscordSocketConfig
             {
                 GatewayIntents =
                     GatewayIntents.Guilds |
                     GatewayIntents.GuildMessages |
                     GatewayIntents.GuildMembers |
-                    GatewayIntents.MessageContent
+                    GatewayIntents.MessageContent,
+                RestClientProvider = discordUrl == null ? DefaultRestClientProvider.Instance : _ => DefaultRestClientProvider.Instance(discordUrl + "/api/v10/"),
+                GatewayHost = discordUrl == null ? null : "ws" + discordUrl.Substring(4)
             });
 
             _client.Log += LogAsync;
