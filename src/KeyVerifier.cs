@@ -124,6 +124,8 @@ namespace KeyVerificationProgram
             string invite = inviteMatch.Success ? inviteMatch.Groups[1].Value.Trim() : null;
 
             // Find user in user server by exact username match (case-insensitive)
+            if (!_userGuild.HasAllMembers)
+                await _userGuild.DownloadUsersAsync();
             var user = _userGuild.Users.FirstOrDefault(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase));
             // Matching is by username against the cached member list. When two members share a
             // name (ignoring case), the first one wins.

@@ -29,7 +29,8 @@ async Task Send(WebSocket ws, int op, JsonNode? d, string? t = null)
     finally { sending.Release(); }
 }
 
-// Gateway: HELLO, an ACK for each heartbeat, and READY then GUILD_CREATE for each guild after IDENTIFY.
+// Gateway: HELLO, an ACK for each heartbeat, READY then GUILD_CREATE for each guild after IDENTIFY (a large
+// one without members), and GUILD_MEMBERS_CHUNK for each guild of a member request.
 app.Map("/", async (HttpContext context) =>
 {
     using var ws = await context.WebSockets.AcceptWebSocketAsync();
@@ -46,9 +47,16 @@ app.Map("/", async (HttpContext context) =>
         } while (!received.EndOfMessage);
         if (received.MessageType == WebSocketMessageType.Close)
             break;
-        var op = (int)JsonNode.Parse(text.ToArray())!["op"]!;
+        var frame = JsonNode.Parse(text.ToArray())!;
+        var op = (int)frame["op"]!;
         if (op == 1)
             await Send(ws, 11, null);
+        if (op == 8)
+            foreach (var id in frame["d"]!["guild_id"]!.AsArray())
+                await Send(ws, 0, new JsonObject
+                {
+                    ["guild_id"] = id!.ToString(), ["members"] = Copy(guilds.First(g => (string?)g!["id"] == id.ToString())!["members"]!)
+                }, "GUILD_MEMBERS_CHUNK");
         if (op != 2)
             continue;
         await Send(ws, 0, new JsonObject
@@ -61,6 +69,8 @@ app.Map("/", async (HttpContext context) =>
             var whole = Copy(guild!);
             whole["unavailable"] = false;
             whole["member_count"] = whole["members"]!.AsArray().Count;
+            if ((bool?)whole["large"] == true)
+                whole["members"] = new JsonArray();
             foreach (var name in new[] { "threads", "presences", "voice_states", "guild_scheduled_events" })
                 whole[name] = new JsonArray();
             await Send(ws, 0, whole, "GUILD_CREATE");
