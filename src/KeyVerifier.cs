@@ -139,7 +139,7 @@ namespace KeyVerificationProgram
             try
             {
                 // The record is deleted before the channel work, so it cannot be matched again. If
-                // channel creation or sending fails after this point, the key still reads as used.
+                // channel creation or sending fails after this point, the record is posted again.
                 // If the delete fails, nothing else is done and the key stays available.
                 await assignedMessage.DeleteAsync();
             }
@@ -173,25 +173,34 @@ namespace KeyVerificationProgram
             var existingChannel = _userGuild.TextChannels.FirstOrDefault(c => c.Name == channelName);
             // An existing channel is reused as is, and the overwrites above are applied only when
             // a new channel is created.
-            if (existingChannel != null)
+            try
             {
-                // Channel exists, send invite link again
-                if (invite != null)
-                    await existingChannel.SendMessageAsync($"{user.Mention}, here is your server invite link again:\n{invite}");
-                else
-                    await existingChannel.SendMessageAsync($"{user.Mention}, your server invite link is missing.");
-            }
-            else
-            {
-                var newChannel = await _userGuild.CreateTextChannelAsync(channelName, c =>
+                if (existingChannel != null)
                 {
-                    c.PermissionOverwrites = overwrites;
-                });
-
-                if (invite != null)
-                    await newChannel.SendMessageAsync($"{user.Mention}, your server invite link:\n{invite}");
+                    // Channel exists, send invite link again
+                    if (invite != null)
+                        await existingChannel.SendMessageAsync($"{user.Mention}, here is your server invite link again:\n{invite}");
+                    else
+                        await existingChannel.SendMessageAsync($"{user.Mention}, your server invite link is missing.");
+                }
                 else
-                    await newChannel.SendMessageAsync($"{user.Mention}, your server invite link is missing.");
+                {
+                    var newChannel = await _userGuild.CreateTextChannelAsync(channelName, c =>
+                    {
+                        c.PermissionOverwrites = overwrites;
+                    });
+
+                    if (invite != null)
+                        await newChannel.SendMessageAsync($"{user.Mention}, your server invite link:\n{invite}");
+                    else
+                        await newChannel.SendMessageAsync($"{user.Mention}, your server invite link is missing.");
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Failed to send the invite: {ex.Message}");
+                await _assignedKeysChannel.SendMessageAsync(assignedMessage.Content);
+                return;
             }
 
             Console.WriteLine($"Key verified for user {username}.");
