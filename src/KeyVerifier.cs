@@ -120,7 +120,6 @@ namespace KeyVerificationProgram
             }
 
             string username = userMatch.Groups["username"].Value.Trim();
-            string key = keyMatch.Groups["key"].Value.Trim();
             string invite = inviteMatch.Success ? inviteMatch.Groups[1].Value.Trim() : null;
 
             // Find user in user server by exact username match (case-insensitive)
